@@ -8,7 +8,6 @@ using Random = UnityEngine.Random;
 
 namespace RoundModifiers;
 
-internal enum Mode { Random = 0, Always = 1, Off = 2 }
 
 static class WindFx
 {
