@@ -480,8 +480,7 @@ namespace UnityEngine
         {
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
-            // A Color32 in the engine; kept as a Color here.
-            public Color startColor { get; set; }
+            public Color32 startColor { get; set; }
             public float startSize { get; set; }
             public float startLifetime { get; set; }
             public bool applyShapeToPosition { get; set; }
