@@ -59,6 +59,7 @@ namespace Tests
             Plugin.DoubleChance.Value = 0;
             Plugin.InNormal.Value = true;
             Log.Clear();
+            UnityEngine.Random.InitState(1);
             return Arena.Build(players);
         }
 
