@@ -279,7 +279,9 @@ namespace Tests
             Assert.Equal(11025, thunder[0].samples);
             World.EndFight();
             World.Fight();
-            Assert.Equal(8820, World.Field<AudioSource>(typeof(Storm), "rainSrc").clip.samples);
+            AudioSource rain = World.Field<AudioSource>(typeof(Storm), "rainSrc");
+            Assert.Equal(8820, rain.clip.samples);
+            Assert.True(rain.isPlaying);
         }
 
         [Fact]

@@ -51,13 +51,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            if (values == null || data.Length == 0) return false;
-            int start = offsetSamples * channels;
-            for (int i = 0; i < values.Length; i++) values[i] = data[(start + i) % data.Length];
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
@@ -100,7 +93,6 @@ namespace UnityEngine
 
         public WWW(string url)
         {
-            this.url = url;
             bytes = new byte[0];
             if (url == null || !url.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
             {
@@ -114,10 +106,8 @@ namespace UnityEngine
             catch (Exception e) { error = "Couldn't open file " + path + ": " + e.Message; }
         }
 
-        public string url { get; }
         public byte[] bytes { get; }
         public string error { get; }
-        public bool isDone => true;
 
         // Ogg Vorbis is decoded at once; anything else, or data that does not decode, gives a clip that Failed.
         public AudioClip GetAudioClip(bool threeD, bool stream, AudioType audioType)

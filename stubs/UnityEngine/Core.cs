@@ -381,7 +381,6 @@ namespace UnityEngine
             return parentTransform == null ? inParent : parentTransform.TransformVector(inParent);
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
     }
 
     public static class Time

@@ -18,8 +18,6 @@ namespace UnityEngine
 
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector2 ClampMagnitude(Vector2 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
@@ -64,8 +62,6 @@ namespace UnityEngine
 
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
 
@@ -329,12 +325,6 @@ namespace UnityEngine
 
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
 
-        public bool Contains(Vector3 p)
-        {
-            Vector3 lo = min, hi = max;
-            return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-        }
-
         private void SetMinMax(Vector3 lo, Vector3 hi) { extents = (hi - lo) * 0.5f; center = lo + extents; }
     }
 
@@ -377,19 +367,6 @@ namespace UnityEngine
             set { k = value == null ? new Keyframe[0] : (Keyframe[])value.Clone(); Array.Sort(k, (p, q) => p.time.CompareTo(q.time)); }
         }
 
-        // Straight lines between keys, held flat before the first key and after the last.
-        public float Evaluate(float t)
-        {
-            if (k.Length == 0) return 0f;
-            if (t <= k[0].time) return k[0].value;
-            for (int i = 1; i < k.Length; i++)
-                if (t <= k[i].time)
-                {
-                    float span = k[i].time - k[i - 1].time;
-                    return span > 0f ? Mathf.LerpUnclamped(k[i - 1].value, k[i].value, (t - k[i - 1].time) / span) : k[i].value;
-                }
-            return k[k.Length - 1].value;
-        }
     }
 
     public struct GradientColorKey
@@ -422,41 +399,5 @@ namespace UnityEngine
             Array.Sort(alphas, (p, q) => p.time.CompareTo(q.time));
         }
 
-        // Colour and alpha are each interpolated linearly between their own keys.
-        public Color Evaluate(float t)
-        {
-            Color c = Color.white;
-            int n = colors.Length;
-            if (n > 0)
-            {
-                c = colors[n - 1].color;
-                if (t <= colors[0].time) c = colors[0].color;
-                else
-                    for (int i = 1; i < n; i++)
-                        if (t <= colors[i].time)
-                        {
-                            float span = colors[i].time - colors[i - 1].time;
-                            c = Color.Lerp(colors[i - 1].color, colors[i].color, span > 0f ? (t - colors[i - 1].time) / span : 1f);
-                            break;
-                        }
-            }
-            float a = 1f;
-            n = alphas.Length;
-            if (n > 0)
-            {
-                a = alphas[n - 1].alpha;
-                if (t <= alphas[0].time) a = alphas[0].alpha;
-                else
-                    for (int i = 1; i < n; i++)
-                        if (t <= alphas[i].time)
-                        {
-                            float span = alphas[i].time - alphas[i - 1].time;
-                            a = Mathf.Lerp(alphas[i - 1].alpha, alphas[i].alpha, span > 0f ? (t - alphas[i - 1].time) / span : 1f);
-                            break;
-                        }
-            }
-            c.a = a;
-            return c;
-        }
     }
 }

@@ -66,9 +66,7 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
 
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
@@ -91,32 +89,14 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.format = format;
             pixels = new Color[width * height];
         }
 
-        public TextureFormat format { get; }
 
         // Outside the texture nothing is set.
         public void SetPixel(int x, int y, Color color)
         {
             if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
-        }
-
-        // Outside the texture the wrap mode picks the pixel: clamped to the edge, or repeated.
-        public Color GetPixel(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Clamp)
-            {
-                x = Math.Clamp(x, 0, width - 1);
-                y = Math.Clamp(y, 0, height - 1);
-            }
-            else
-            {
-                x = ((x % width) + width) % width;
-                y = ((y % height) + height) % height;
-            }
-            return pixels[y * width + x];
         }
 
         public void SetPixels32(Color32[] colors)
@@ -157,7 +137,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
         public Color[] colors { get => (Color[])cols.Clone(); set => cols = (Color[])value.Clone(); }
         public int[] triangles { get => (int[])tris.Clone(); set => tris = (int[])value.Clone(); }
-        public int vertexCount => verts.Length;
         public Bounds bounds { get; set; }
 
         public void SetVertices(List<Vector3> inVertices) => verts = inVertices.ToArray();
@@ -331,9 +310,7 @@ namespace UnityEngine
         // Plays from the start, as with the engine's default playOnAwake.
         private bool playing = true;
 
-        public bool isPlaying => playing;
         public int emittedCount { get; private set; }
-        public EmitParams lastEmitParams { get; private set; }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -346,12 +323,10 @@ namespace UnityEngine
         public void Play() => playing = true;
         public void Stop() => playing = false;
 
-        public void Emit(int count) => emittedCount += Math.Max(0, count);
 
         public void Emit(EmitParams emitParams, int count)
         {
             emittedCount += Math.Max(0, count);
-            lastEmitParams = emitParams;
         }
 
         public struct MainModule
@@ -370,16 +345,7 @@ namespace UnityEngine
             public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => s.simulationSpace; set => s.simulationSpace = value; }
 
-            // As in the engine, the duration of a playing system cannot change: the error is logged and the value kept.
-            public float duration
-            {
-                get => s.duration;
-                set
-                {
-                    if (s.playing) Console.WriteLine("[Error] ParticleSystem: setting the duration while the system is still playing is not supported.");
-                    else s.duration = value;
-                }
-            }
+            public float duration { get => s.duration; set => s.duration = value; }
         }
 
         public struct EmissionModule
