@@ -50,12 +50,17 @@ namespace Example
             target.GetComponent<HealthHandler>().TakeDamage(20f, attacker, DamageType.Punch, true, target.transform.position, Vector3.forward);
         }
 
-        // The texts on the plugin's canvases.
+        // The texts on the plugin's canvases that can be seen: not faded out, nor in a faded group.
         static List<string> Shown()
         {
             var texts = new List<string>();
             foreach (TextMeshProUGUI t in UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>())
-                if (!string.IsNullOrEmpty(t.text) && t.GetComponentInParent<Canvas>() != null) texts.Add(t.text);
+            {
+                bool seen = !string.IsNullOrEmpty(t.text) && t.alpha > 0.01f && t.GetComponentInParent<Canvas>() != null;
+                for (Transform p = t.transform; p != null && seen; p = p.parent)
+                    seen = p.GetComponent<CanvasGroup>() == null || p.GetComponent<CanvasGroup>().alpha > 0.01f;
+                if (seen) texts.Add(t.text);
+            }
             return texts;
         }
     }

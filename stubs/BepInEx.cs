@@ -34,18 +34,7 @@ namespace BepInEx
         private ConfigFile config;
         private ManualLogSource logger;
 
-        private BepInPlugin Metadata
-        {
-            get
-            {
-                BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>(true);
-                if (meta == null)
-                {
-                    throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin] attribute.");
-                }
-                return meta;
-            }
-        }
+        private BepInPlugin Metadata => GetType().GetCustomAttribute<BepInPlugin>(true);
 
         public ConfigFile Config
         {
@@ -115,8 +104,8 @@ namespace BepInEx.Configuration
 
         public ConfigDefinition(string section, string key)
         {
-            Section = section ?? throw new ArgumentNullException(nameof(section));
-            Key = key ?? throw new ArgumentNullException(nameof(key));
+            Section = section;
+            Key = key;
         }
 
         public bool Equals(ConfigDefinition other)
@@ -158,10 +147,6 @@ namespace BepInEx.Configuration
 
         public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
         {
-            if (acceptableValues == null || acceptableValues.Length == 0)
-            {
-                throw new ArgumentException("At least one acceptable value is needed.", nameof(acceptableValues));
-            }
             AcceptableValues = acceptableValues;
         }
 
@@ -243,7 +228,7 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath ?? throw new ArgumentNullException(nameof(configPath));
+            ConfigFilePath = configPath;
             if (File.Exists(ConfigFilePath))
             {
                 Read();
@@ -288,16 +273,7 @@ namespace BepInEx.Configuration
             ConfigDefinition def = new ConfigDefinition(section, key);
             if (entries.TryGetValue(def, out ConfigEntryBase existing))
             {
-                if (existing is ConfigEntry<T> same)
-                {
-                    return same;
-                }
-                throw new InvalidOperationException(def + " is already bound as " + existing.SettingType.Name + ".");
-            }
-            AcceptableValueBase acceptable = configDescription?.AcceptableValues;
-            if (acceptable != null && acceptable.ValueType != typeof(T))
-            {
-                throw new ArgumentException(def + ": acceptable values are " + acceptable.ValueType.Name + ", not " + typeof(T).Name + ".");
+                return (ConfigEntry<T>)existing;
             }
 
             ConfigEntry<T> entry = new ConfigEntry<T>(this, def, defaultValue, configDescription);
