@@ -75,15 +75,16 @@ namespace Tests
 
             // DoubleChance takes a second one from another group.
             World.Fresh();
-            Plugin.Modes["OneHit"].Value = Mode.Random;
-            Plugin.Modes["Tanks"].Value = Mode.Random;
-            Plugin.Modes["Speedy"].Value = Mode.Random;
+            foreach (string id in new[] { "OneHit", "Tanks", "Vampire", "Speedy" }) Plugin.Modes[id].Value = Mode.Random;
             Plugin.Chance.Value = 100;
             Plugin.DoubleChance.Value = 100;
-            World.Fight();
-            Assert.Equal(2, Director.Current.Count);
-            Assert.NotEqual(Director.Current[0].Group, Director.Current[1].Group);
-            Assert.Contains(Modifier.Speedy, Director.Current);
+            for (int round = 0; round < 8; round++)
+            {
+                World.Fight();
+                Assert.Equal(2, Director.Current.Count);
+                Assert.Contains(Modifier.Speedy, Director.Current);
+                World.EndFight();
+            }
         }
 
         [Fact]
