@@ -195,7 +195,7 @@ namespace Tests
         {
             Arena arena = World.Round(Modifier.Wind);
             float dir = World.Field<float>(typeof(Gale), "dir");
-            Frames.Run(1f);
+            World.Run(1f);
             foreach (Controller c in arena.Controllers.players)
                 Assert.All(c.GetComponentsInChildren<Rigidbody>(), r => Assert.InRange(r.velocity.z * dir, 29f, 31f));
             Assert.NotNull(GameObject.Find("RoundModifiersWind"));
@@ -247,7 +247,7 @@ namespace Tests
             crate.position = new Vector3(0f, 2f, 3f);
             Plugin.Modes["Hurricane"].Value = Mode.Always;
             World.Fight();
-            Frames.Run(1f);
+            World.Run(1f);
             Assert.NotEqual(Vector3.zero, Torso(arena, 0).velocity);
             Assert.NotEqual(Vector3.zero, crate.velocity);
             Assert.NotNull(GameObject.Find("Rain").GetComponent<ParticleSystem>());
@@ -261,7 +261,7 @@ namespace Tests
             P(arena, 0).transform.position += new Vector3(0f, 0f, spot.z - Torso(arena, 0).position.z);
             P(arena, 1).transform.position += new Vector3(0f, 0f, spot.z + 10f - Torso(arena, 1).position.z);
             float before0 = Health(arena, 0).health, before1 = Health(arena, 1).health;
-            Frames.Run(1.2f);
+            World.Run(1.2f);
             Assert.Equal(before0 - 30f, Health(arena, 0).health);
             Assert.Equal(before1, Health(arena, 1).health);
             Assert.NotEmpty(World.Field<AudioSource>(typeof(Storm), "thunderSrc").played);
@@ -273,7 +273,7 @@ namespace Tests
         public void Hurricane_sounds_come_from_the_config_folder_and_an_unreadable_file_is_skipped()
         {
             World.Round(Modifier.Hurricane);
-            Frames.Run(0.2f);
+            World.Run(0.2f);
             var thunder = World.Field<List<AudioClip>>(typeof(Storm), "thunderClips");
             Assert.Single(thunder);
             Assert.Equal(11025, thunder[0].samples);
@@ -306,7 +306,7 @@ namespace Tests
             Assert.Equal("Lava", arena.Lava.tag);
 
             Torso(arena, 0).velocity = new Vector3(0f, 0f, 10f);
-            Frames.Run(2f);
+            World.Run(2f);
             Assert.True(Torso(arena, 0).velocity.z > 10f);
             Assert.True(World.Field<AudioSource>(typeof(Ice), "scrape").volume > 0.2f);
             Assert.True(GameObject.Find("Sparkle").GetComponent<ParticleSystem>().emittedCount > 0);
@@ -333,9 +333,9 @@ namespace Tests
         public void LavaRising_warns_then_rises_and_kills_players_it_reaches()
         {
             Arena arena = World.Round(Modifier.LavaRising);
-            Frames.Run(3f);
+            World.Run(3f);
             Assert.All(arena.Controllers.players, c => Assert.False(c.GetComponent<CharacterInformation>().isDead));
-            Frames.Run(13f);
+            World.Run(13f);
             Assert.All(arena.Controllers.players, c => Assert.True(c.GetComponent<CharacterInformation>().isDead));
             World.EndFight();
             Assert.Null(GameObject.Find("RoundModifiersLava"));
@@ -345,7 +345,7 @@ namespace Tests
         public void HotPotato_gives_the_bomb_out_passes_it_on_touch_and_blows_up_its_holder()
         {
             Arena arena = World.Round(Modifier.HotPotato);
-            Frames.Run(2f);
+            World.Run(2f);
             var holder = World.Field<Controller>(typeof(Potato), "holder");
             Assert.NotNull(holder);
             Assert.True(GameObject.Find("Bomb").activeSelf);
@@ -354,10 +354,10 @@ namespace Tests
 
             Controller other = holder == P(arena, 0) ? P(arena, 1) : P(arena, 0);
             other.transform.position = holder.transform.position;
-            Frames.Run(0.5f);
+            World.Run(0.5f);
             Assert.Same(other, World.Field<Controller>(typeof(Potato), "holder"));
 
-            Frames.Run(11f);
+            World.Run(11f);
             Controller victim = arena.Controllers.players.Single(c => c.GetComponent<CharacterInformation>().isDead);
             Controller survivor = arena.Controllers.players.Single(c => c != victim);
             Assert.Contains("Info: Hot Potato: P" + (victim.playerID + 1) + " blew up.", World.Log);
@@ -467,7 +467,7 @@ namespace Tests
             Vector3[] platforms = arena.Platforms.Select(p => p.transform.position).ToArray();
             Plugin.Modes["Earthquake"].Value = Mode.Always;
             World.Fight();
-            Frames.Run(30f);
+            World.Run(30f);
             Assert.NotEqual(Vector3.zero, Torso(arena, 0).velocity);
             Assert.NotEqual(Vector3.zero, crate.velocity);
             Assert.NotEqual(Vector3.zero, ScreenshakeHandler.Instance.shake);

@@ -163,21 +163,21 @@ namespace Tests
             Assert.Equal("Everything floats.   Everyone runs faster.", sub.text);
             Assert.True(banner.localScale.x > 1f);
 
-            Frames.Run(2.5f);
+            World.Run(2.5f);
             Assert.Equal(1f, group.alpha);
             Assert.Equal(0.32f, banner.localScale.x, 3);
             float top = ((RectTransform)banner.parent).rect.height * 0.5f - 60f;
             Assert.Equal(top, banner.anchoredPosition.y, 2);
 
             PauseManager.isPaused = true;
-            Frames.Run(0.5f);
+            World.Run(0.5f);
             Assert.Equal(0f, group.alpha);
             PauseManager.isPaused = false;
             Frames.Step();
             Assert.Equal(1f, group.alpha);
 
             World.EndFight();
-            Frames.Run(0.5f);
+            World.Run(0.5f);
             Assert.Equal(0f, group.alpha);
         }
 
@@ -193,7 +193,7 @@ namespace Tests
             area.anchoredPosition = new Vector2(-300f, 400f);
             area.sizeDelta = new Vector2(200f, 40f);
             CanvasGroup fade = bar.gameObject.AddComponent<CanvasGroup>();
-            Frames.Run(2.5f);
+            World.Run(2.5f);
             var banner = (RectTransform)GameObject.Find("Title").transform.parent;
             Assert.Equal(-300f + 100f + 4f, banner.anchoredPosition.x, 2);
             Assert.Equal(400f, banner.anchoredPosition.y, 2);

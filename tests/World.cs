@@ -86,6 +86,12 @@ namespace Tests
             Frames.Step();
         }
 
+        // Steps frames for the given seconds of game time.
+        public static void Run(float seconds)
+        {
+            for (int frame = 0; frame < (int)System.Math.Round(seconds * 60f); frame++) Frames.Step();
+        }
+
         public static T Field<T>(Type type, string name) => HarmonyLib.Traverse.Create(type).Field(name).GetValue<T>();
         public static T Field<T>(object o, string name) => HarmonyLib.Traverse.Create(o).Field(name).GetValue<T>();
     }

@@ -463,12 +463,6 @@ namespace UnityEngine
             foreach (MonoBehaviour b in Running()) Call(b, "LateUpdate");
         }
 
-        /// <summary>Steps frames for the given seconds of game time.</summary>
-        public static void Run(float seconds, float deltaTime = 1f / 60f)
-        {
-            for (float t = 0f; t < seconds - 1e-4f; t += deltaTime) Step(deltaTime);
-        }
-
         private static List<MonoBehaviour> Running()
         {
             var list = new List<MonoBehaviour>();
