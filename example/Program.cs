@@ -26,8 +26,8 @@ namespace Example
                     Frames.Step();
                     // The players trade a hit every three seconds, and the first one fires now and then.
                     if (frame % 180 == 90) Hit(arena, frame / 180);
-                    if (frame % 240 == 120 && arena.Controllers.players[0].GetComponent<Fighting>().weapon != null)
-                        arena.Controllers.players[0].GetComponent<Fighting>().weapon.ActuallyShoot();
+                    Weapon gun = arena.Controllers.players[0].GetComponent<Fighting>().weapon;
+                    if (frame % 240 == 120 && gun != null) gun.ActuallyShoot();
                     if (frame == 60) seen = Shown();
                 }
                 GameManager.inFight = false;

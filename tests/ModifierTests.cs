@@ -428,8 +428,8 @@ namespace Tests
             Assert.Equal(0.85f, giant.GetComponent<Movement>().forceMultiplier, 4);
             Assert.Equal(1.3f, tiny.GetComponent<Movement>().forceMultiplier, 4);
 
-            giant.GetComponent<HealthHandler>().TakeDamage(20f, null, DamageType.Punch, false, Vector3.zero, Vector3.zero);
-            tiny.GetComponent<HealthHandler>().TakeDamage(20f, null, DamageType.Punch, false, Vector3.zero, Vector3.zero);
+            Hit(arena, giant.playerID, 20f);
+            Hit(arena, tiny.playerID, 20f);
             Assert.Equal(90f, giant.GetComponent<HealthHandler>().health);
             Assert.Equal(70f, tiny.GetComponent<HealthHandler>().health);
 

@@ -185,14 +185,7 @@ namespace Tests
         public void Banner_docks_beside_the_match_bar_else_under_the_rounds_scoreboard()
         {
             World.Round(Modifier.LowGravity);
-            var bar = new GameObject("MatchTargetBar").AddComponent<Canvas>();
-            var area = new GameObject("Area", typeof(RectTransform)).GetComponent<RectTransform>();
-            var barRoot = new GameObject("Bar", typeof(RectTransform)).transform;
-            barRoot.SetParent(bar.transform, false);
-            area.SetParent(barRoot, false);
-            area.anchoredPosition = new Vector2(-300f, 400f);
-            area.sizeDelta = new Vector2(200f, 40f);
-            CanvasGroup fade = bar.gameObject.AddComponent<CanvasGroup>();
+            CanvasGroup fade = Bar("MatchTargetBar", "Area", new Vector2(-300f, 400f), new Vector2(200f, 40f)).AddComponent<CanvasGroup>();
             World.Run(2.5f);
             var banner = (RectTransform)GameObject.Find("Title").transform.parent;
             Assert.Equal(-300f + 100f + 4f, banner.anchoredPosition.x, 2);
@@ -200,15 +193,22 @@ namespace Tests
 
             // A bar faded out counts as absent; the scoreboard's bar is next.
             fade.alpha = 0f;
-            var board = new GameObject("RoundsScoreboard").AddComponent<Canvas>();
-            var back = new GameObject("Back", typeof(RectTransform)).GetComponent<RectTransform>();
-            var boardBar = new GameObject("Bar", typeof(RectTransform)).transform;
-            boardBar.SetParent(board.transform, false);
-            back.SetParent(boardBar, false);
-            back.anchoredPosition = new Vector2(0f, 450f);
-            back.sizeDelta = new Vector2(400f, 60f);
+            Bar("RoundsScoreboard", "Back", new Vector2(0f, 450f), new Vector2(400f, 60f));
             Frames.Step();
             Assert.Equal(450f - 30f - 4f - 20.8f, banner.anchoredPosition.y, 2);
+        }
+
+        // A screen canvas holding Bar/<part> at the given place, as the game's match bar and scoreboard do.
+        static GameObject Bar(string canvas, string part, Vector2 at, Vector2 size)
+        {
+            var root = new GameObject(canvas).AddComponent<Canvas>();
+            var bar = new GameObject("Bar", typeof(RectTransform)).transform;
+            bar.SetParent(root.transform, false);
+            var rect = new GameObject(part, typeof(RectTransform)).GetComponent<RectTransform>();
+            rect.SetParent(bar, false);
+            rect.anchoredPosition = at;
+            rect.sizeDelta = size;
+            return root.gameObject;
         }
 
         [Fact]

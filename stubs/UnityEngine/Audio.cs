@@ -24,7 +24,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? samples / (float)frequency : 0f;
         public AudioDataLoadState loadState { get; private set; }
 
         // lengthSamples counts per channel, as in the engine; the clip starts silent.

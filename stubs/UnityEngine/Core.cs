@@ -139,8 +139,7 @@ namespace UnityEngine
             {
                 components[components.IndexOf(old)] = t;
                 t.Take(old);
-                old.destroyed = true;
-                Live.Remove(old);
+                old.OnDestroyed();
             }
             else components.Add(t);
             transform = t;
@@ -469,7 +468,7 @@ namespace UnityEngine
             foreach (GameObject go in GameObject.All.ToArray())
                 if (go.activeInHierarchy)
                     foreach (Component c in go.components.ToArray())
-                        if (c is MonoBehaviour b && b.enabled && !b.destroyed && awoken.Contains(b)) list.Add(b);
+                        if (c is MonoBehaviour b && b.enabled && awoken.Contains(b)) list.Add(b);
             return list;
         }
 

@@ -168,15 +168,13 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        // The same mesh as sharedMesh: no per-filter copy is made here.
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
         private Material[] slots = new Material[0];
-        // Slots holding this renderer's own material: made by reading material(s), or given through them.
-        private bool[] own = new bool[0];
+        // Whether the first slot holds this renderer's own material: made by reading material, or given through it.
+        private bool ownFirst;
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -191,7 +189,7 @@ namespace UnityEngine
         public Material[] sharedMaterials
         {
             get => (Material[])slots.Clone();
-            set => SetAll(value, false);
+            set { slots = value == null ? new Material[0] : (Material[])value.Clone(); ownFirst = false; }
         }
 
         // The first read gives this renderer a copy of the shared material; later reads return that copy.
@@ -200,42 +198,18 @@ namespace UnityEngine
             get
             {
                 if (slots.Length == 0) return null;
-                MakeOwn(0);
+                if (!ownFirst && slots[0] != null) slots[0] = new Material(slots[0]) { name = slots[0].name + " (Instance)" };
+                ownFirst = true;
                 return slots[0];
             }
             set => SetFirst(value, true);
         }
 
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < slots.Length; i++) MakeOwn(i);
-                return (Material[])slots.Clone();
-            }
-            set => SetAll(value, true);
-        }
-
-        private void MakeOwn(int i)
-        {
-            if (own[i]) return;
-            Material shared = slots[i];
-            if (shared != null) slots[i] = new Material(shared) { name = shared.name + " (Instance)" };
-            own[i] = true;
-        }
-
         private void SetFirst(Material m, bool owned)
         {
-            if (slots.Length == 0) { slots = new Material[1]; own = new bool[1]; }
+            if (slots.Length == 0) slots = new Material[1];
             slots[0] = m;
-            own[0] = owned;
-        }
-
-        private void SetAll(Material[] ms, bool owned)
-        {
-            slots = ms == null ? new Material[0] : (Material[])ms.Clone();
-            own = new bool[slots.Length];
-            for (int i = 0; i < own.Length; i++) own[i] = owned;
+            ownFirst = owned;
         }
     }
 
