@@ -147,6 +147,22 @@ namespace Tests
         }
 
         [Fact]
+        public void Speedy_with_GiantsTiny_then_a_plain_fight_on_the_same_map_gives_every_player_its_force_back()
+        {
+            Arena arena = World.Round(Modifier.Speedy, Modifier.GiantsTiny);
+            World.EndFight();
+            Plugin.Modes["Speedy"].Value = Mode.Off;
+            Plugin.Modes["GiantsTiny"].Value = Mode.Off;
+            World.Fight();
+            foreach (Controller c in arena.Controllers.players)
+            {
+                var move = c.GetComponent<Movement>();
+                Assert.Equal(1f, move.forceMultiplier, 4);
+                Assert.All(move.rigsToMove, r => Assert.Equal(1f, r.forceMultiplier, 4));
+            }
+        }
+
+        [Fact]
         public void MoonJump_multiplies_jump_force_by_1_6()
         {
             Arena arena = World.Round(Modifier.MoonJump);

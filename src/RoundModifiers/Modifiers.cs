@@ -95,7 +95,7 @@ namespace RoundModifiers
     }
 
     // Scales the run force (on the movement and on each of its rigs) and the jump force,
-    // remembering the originals so Reset can put them back.
+    // remembering the factors so Reset can divide them back out.
     static class Move
     {
         static readonly Dictionary<Movement, float[]> saved = new Dictionary<Movement, float[]>();
@@ -107,11 +107,11 @@ namespace RoundModifiers
             {
                 int rigs = m.rigsToMove == null ? 0 : m.rigsToMove.Length;
                 var s = new float[2 + rigs];
-                s[0] = m.forceMultiplier; s[1] = m.jumpForceMultiplier;
+                s[0] = run; s[1] = jump;
                 m.forceMultiplier *= run; m.jumpForceMultiplier *= jump;
                 for (int i = 2; i < s.Length; i++)
                 {
-                    s[i] = m.rigsToMove[i - 2].forceMultiplier;
+                    s[i] = run;
                     m.rigsToMove[i - 2].forceMultiplier *= run;
                 }
                 saved[m] = s;
@@ -123,11 +123,11 @@ namespace RoundModifiers
             {
                 Movement m = pair.Key;
                 if (m == null) continue;
-                m.forceMultiplier = pair.Value[0]; m.jumpForceMultiplier = pair.Value[1];
+                m.forceMultiplier /= pair.Value[0]; m.jumpForceMultiplier /= pair.Value[1];
                 // Stops at whichever is shorter, the saved list or the current rigs, in case the
                 // rig array has shrunk.
                 for (int i = 2; i < pair.Value.Length && i - 2 < m.rigsToMove.Length; i++)
-                    m.rigsToMove[i - 2].forceMultiplier = pair.Value[i];
+                    m.rigsToMove[i - 2].forceMultiplier /= pair.Value[i];
             }
             saved.Clear();
         }
