@@ -100,6 +100,9 @@ namespace Example
             Floor.sharedMaterial = new PhysicMaterial("Ground") { bounciness = 0.1f };
             Platforms.Add(Box(map.transform, "Platform L", new Vector3(0f, 3f, -8f), new Vector3(4f, 0.5f, 5f), "Ground"));
             Platforms.Add(Box(map.transform, "Platform R", new Vector3(0f, 3f, 8f), new Vector3(4f, 0.5f, 5f), "Ground"));
+            // A wall at each end of the stage, for shots to bounce off.
+            Box(map.transform, "Wall L", new Vector3(0f, 2f, -20.5f), new Vector3(4f, 6f, 1f), "Ground");
+            Box(map.transform, "Wall R", new Vector3(0f, 2f, 20.5f), new Vector3(4f, 6f, 1f), "Ground");
             Lava = Box(map.transform, "Lava", new Vector3(0f, -9f, 0f), new Vector3(4f, 1f, 60f), "Lava");
             Lava.gameObject.tag = "Lava";
             var sprite = new GameObject("Backdrop").AddComponent<SpriteRenderer>();
@@ -140,8 +143,10 @@ namespace Example
             info.mainRig = torso;
             Rigidbody head = Part(torso.transform, "Head", new Vector3(0f, 1f, 0f), torso);
             head.gameObject.AddComponent<Head>();
+            // The head sprite sits at the head's place beside it, not under it.
             var headSprite = new GameObject("HeadSprite");
-            headSprite.transform.SetParent(head.transform, false);
+            headSprite.transform.SetParent(root.transform, false);
+            headSprite.transform.position = head.position;
             headSprite.AddComponent<HeadRenderer>();
             headSprite.AddComponent<SpriteRenderer>();
             Part(root.transform, "ArmL", new Vector3(0f, 0.4f, -0.5f), torso);
@@ -162,7 +167,7 @@ namespace Example
             {
                 var w = new GameObject(name);
                 w.transform.SetParent(weapons.transform, false);
-                w.transform.localPosition = new Vector3(0f, 0.4f, 0.7f);
+                w.transform.localPosition = new Vector3(0f, 0.4f, 0.9f);
                 w.AddComponent<Weapon>();
                 w.SetActive(name == WeaponNames[0]);
             }

@@ -1,6 +1,6 @@
 // Stand-in for the game's own classes and its input library (the game can't be had here): the members the
 // plugin calls, named and typed as it uses them. Methods the plugin patches do the plain work the game would,
-// and are kept from inlining so the patches take effect. No movement, AI or networking.
+// and are kept from inlining so the patches take effect. No movement but the bullets', no AI or networking.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -96,6 +96,13 @@ public class CharacterInformation : MonoBehaviour
     public float sinceGrounded;
     public Rigidbody mainRig;
     public float shortestDistanceFromHeadToGround = 1.5f;
+
+    // The dead leave the fight's list of players alive.
+    internal void Die()
+    {
+        isDead = true;
+        if (GameManager.Instance != null) GameManager.Instance.playersAlive.Remove(GetComponent<Controller>());
+    }
 }
 
 public class HealthHandler : MonoBehaviour
@@ -110,7 +117,7 @@ public class HealthHandler : MonoBehaviour
         CharacterInformation info = GetComponent<CharacterInformation>();
         if (info != null && info.isDead) return;
         health -= damage;
-        if (health <= 0f && info != null) info.isDead = true;
+        if (health <= 0f && info != null) info.Die();
     }
 }
 
@@ -127,18 +134,29 @@ public class Fighting : MonoBehaviour
 {
     public Weapon weapon;
     private int bulletsLeft;
+
+    // Takes one bullet for a shot; an empty gun has none to give.
+    internal bool Spend()
+    {
+        if (bulletsLeft <= 0) return false;
+        bulletsLeft--;
+        return true;
+    }
 }
 
 public class Weapon : MonoBehaviour
 {
     public int startBullets = 10;
 
-    // Fires one bullet from the gun.
+    // Fires one bullet along the gun, spending one of its holder's; an empty gun does not fire.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ActuallyShoot()
     {
+        Fighting holder = GetComponentInParent<Fighting>();
+        if (holder != null && !holder.Spend()) return;
         var bullet = new GameObject("Bullet");
         bullet.transform.position = transform.position;
+        bullet.transform.rotation = transform.rotation;
         bullet.AddComponent<ProjectileCollision>();
         bullet.AddComponent<RayCastForward>();
     }
@@ -173,7 +191,6 @@ public class WeaponSelectionHandler : MonoBehaviour
 public class Torso : MonoBehaviour { }
 public class Head : MonoBehaviour { }
 public class HeadRenderer : MonoBehaviour { }
-public class RayCastForward : MonoBehaviour { }
 public class DestructiblePiece : MonoBehaviour { }
 
 public class Standing : MonoBehaviour
@@ -214,7 +231,7 @@ public class CheckForGroundCollision : MonoBehaviour
         CharacterInformation info = GetComponentInParent<CharacterInformation>();
         HealthHandler health = GetComponentInParent<HealthHandler>();
         if (health != null) health.health = 0f;
-        if (info != null) info.isDead = true;
+        if (info != null) info.Die();
     }
 }
 
@@ -224,6 +241,28 @@ public class ProjectileCollision : MonoBehaviour
     private void Start() { }
 }
 
+// Moves the bullet forward each frame, looking ahead for what it would hit: the hit ends the bullet unless its
+// bounce component turns it off the surface.
+public class RayCastForward : MonoBehaviour
+{
+    public float speed = 60f;
+    internal Vector3 direction;
+
+    private void Start() { direction = transform.forward; }
+
+    private void Update()
+    {
+        float step = speed * Time.deltaTime;
+        if (!Physics.Raycast(transform.position, direction, out RaycastHit hit, step, ~0, QueryTriggerInteraction.Ignore))
+        {
+            transform.position += direction * step;
+            return;
+        }
+        ProjectileBounce bounce = GetComponent<ProjectileBounce>();
+        if (bounce == null || !bounce.Bounce(hit)) Destroy(gameObject);
+    }
+}
+
 public class ProjectileBounce : MonoBehaviour
 {
     public int bounces;
@@ -231,6 +270,17 @@ public class ProjectileBounce : MonoBehaviour
     public UnityEvent bounceEvent;
     private RayCastForward rayCaster;
     private ProjectileCollision collision;
+
+    // With bounces left, turns the bullet off the surface it hit and counts one down.
+    internal bool Bounce(RaycastHit hit)
+    {
+        if (bounces <= 0 || rayCaster == null) return false;
+        bounces--;
+        rayCaster.direction = Vector3.Reflect(rayCaster.direction, hit.normal);
+        transform.position = hit.point + hit.normal * 0.01f;
+        bounceEvent?.Invoke();
+        return true;
+    }
 }
 
 public class MapInfo : MonoBehaviour { public bool dontSpawnItems; }

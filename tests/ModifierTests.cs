@@ -80,7 +80,8 @@ namespace Tests
         {
             Arena arena = World.Round(Modifier.InfiniteAmmo);
             var fighting = P(arena, 1).GetComponent<Fighting>();
-            Traverse.Create(fighting).Field("bulletsLeft").SetValue(0);
+            for (int i = 0; i < fighting.weapon.startBullets; i++) fighting.weapon.ActuallyShoot();
+            Assert.Equal(0, World.Field<int>(fighting, "bulletsLeft"));
             Frames.Step();
             Assert.Equal(fighting.weapon.startBullets, World.Field<int>(fighting, "bulletsLeft"));
         }
@@ -192,6 +193,10 @@ namespace Tests
             Assert.Equal(1f, arena.Sound.pitch);
             PauseManager.isPaused = false;
             Frames.Step();
+            Assert.Equal(1.15f, arena.Sound.pitch, 4);
+            Hit(arena, 1, 1000f);
+            Frames.Step();
+            Assert.Equal(1f, arena.Sound.pitch);
             World.EndFight();
             Assert.Equal(1f, arena.Sound.pitch);
         }
@@ -419,14 +424,11 @@ namespace Tests
         {
             Arena arena = World.Round(Modifier.Ricochet);
             P(arena, 0).GetComponent<Fighting>().weapon.ActuallyShoot();
-            Frames.Step();
-            var bounce = GameObject.Find("Bullet").GetComponent<ProjectileBounce>();
-            Assert.Equal(3, bounce.bounces);
-            Assert.NotNull(World.Field<RayCastForward>(bounce, "rayCaster"));
-            bounce.bounceEvent.Invoke();
+            World.Run(1f);
+            Assert.Null(GameObject.Find("Bullet"));
             Assert.Equal("RicochetPing", World.Field<AudioSource>(typeof(Ricochet), "src").played.Last().name);
             World.EndFight();
-            Assert.Contains("Info: Ricochet: 1 bullets, 1 armed, 1 bounces.", World.Log);
+            Assert.Contains("Info: Ricochet: 1 bullets, 1 armed, 3 bounces.", World.Log);
         }
 
         static float standDistance;
@@ -502,13 +504,14 @@ namespace Tests
         {
             Arena arena = World.Round(Modifier.BigHeads);
             Transform head = P(arena, 0).GetComponentInChildren<Head>().transform;
+            Transform sprite = P(arena, 0).GetComponentInChildren<HeadRenderer>().transform;
             Assert.Equal(Vector3.one * 2.1f, head.localScale);
-            Assert.Equal(Vector3.one * 2.1f, head.GetComponentInChildren<HeadRenderer>().transform.localScale);
+            Assert.Equal(Vector3.one * 2.1f, sprite.lossyScale);
             Assert.Equal(new Vector3(0f, 0.3f, 0f), head.GetComponent<Joint>().anchor);
             Assert.False(head.GetComponent<Joint>().autoConfigureConnectedAnchor);
             World.EndFight();
             Assert.Equal(Vector3.one, head.localScale);
-            Assert.Equal(Vector3.one, head.GetComponentInChildren<HeadRenderer>().transform.localScale);
+            Assert.Equal(Vector3.one, sprite.lossyScale);
         }
     }
 }
