@@ -19,7 +19,7 @@ namespace Example
             Paths.ConfigPath = configPath;
             var manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
-            var info = new PluginInfo { Metadata = new BepInPlugin(Plugin.Guid, Plugin.Name, Plugin.Version) };
+            var info = new PluginInfo();
             Chainloader.PluginInfos[Plugin.Guid] = info;
             info.Instance = manager.AddComponent<Plugin>();
             return (Plugin)info.Instance;

@@ -16,13 +16,11 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string guid, string name, string version)
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
     }
 
@@ -50,7 +48,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BaseUnityPlugin Instance { get; set; }
-        public BepInPlugin Metadata { get; set; }
     }
 
     public static class Paths
@@ -116,7 +113,6 @@ namespace BepInEx.Configuration
 
         public override bool Equals(object obj) { return Equals(obj as ConfigDefinition); }
         public override int GetHashCode() { return HashCode.Combine(StringComparer.Ordinal.GetHashCode(Section), StringComparer.Ordinal.GetHashCode(Key)); }
-        public override string ToString() { return Section + "." + Key; }
     }
 
     public class ConfigDescription
@@ -133,10 +129,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
     }
@@ -145,7 +137,7 @@ namespace BepInEx.Configuration
     {
         public T[] AcceptableValues { get; }
 
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        public AcceptableValueList(params T[] acceptableValues)
         {
             AcceptableValues = acceptableValues;
         }
@@ -165,7 +157,7 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
 
         protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
@@ -211,7 +203,6 @@ namespace BepInEx.Configuration
         public override object BoxedValue
         {
             get { return Value; }
-            set { Value = (T)value; }
         }
     }
 
@@ -396,44 +387,25 @@ namespace BepInEx.Configuration
             }
         }
 
+        // Only bool, int and enum settings are bound here.
         private static bool TryParse(Type type, string text, out object value)
         {
             value = null;
             text = text.Trim();
-            try
+            if (type == typeof(bool))
             {
-                if (type == typeof(string)) { value = text; return true; }
-                if (type == typeof(bool))
-                {
-                    if (string.Equals(text, "true", StringComparison.OrdinalIgnoreCase)) { value = true; return true; }
-                    if (string.Equals(text, "false", StringComparison.OrdinalIgnoreCase)) { value = false; return true; }
-                    return false;
-                }
-                if (type.IsEnum)
-                {
-                    // A bare number that names no member is not taken.
-                    return Enum.TryParse(type, text, true, out value) && Enum.IsDefined(type, value);
-                }
-                if (type == typeof(int))
-                {
-                    bool ok = int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i);
-                    value = i;
-                    return ok;
-                }
-                if (type == typeof(float))
-                {
-                    bool ok = float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float f);
-                    value = f;
-                    return ok;
-                }
-                value = Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-                return true;
-            }
-            catch (Exception)
-            {
-                value = null;
+                if (string.Equals(text, "true", StringComparison.OrdinalIgnoreCase)) { value = true; return true; }
+                if (string.Equals(text, "false", StringComparison.OrdinalIgnoreCase)) { value = false; return true; }
                 return false;
             }
+            if (type.IsEnum)
+            {
+                // A bare number that names no member is not taken.
+                return Enum.TryParse(type, text, true, out value) && Enum.IsDefined(type, value);
+            }
+            bool ok = int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i);
+            value = i;
+            return ok;
         }
     }
 }

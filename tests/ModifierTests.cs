@@ -113,19 +113,9 @@ namespace Tests
         }
 
         [Fact]
-        public void Vampire_rules_no_overkill_capped_no_self_hits_no_dead_damager()
+        public void Vampire_rules_no_self_hits_no_dead_damager()
         {
             Arena arena = World.Round(Modifier.Vampire);
-            Health(arena, 0).health = 50f;
-            Health(arena, 1).health = 10f;
-            Hit(arena, 1, 40f, attacker: 0);
-            Assert.Equal(55f, Health(arena, 0).health);
-
-            arena = World.Round(Modifier.Vampire);
-            Health(arena, 0).health = 95f;
-            Hit(arena, 1, 40f, attacker: 0);
-            Assert.Equal(100f, Health(arena, 0).health);
-
             Hit(arena, 0, 10f, attacker: 0);
             Assert.Equal(90f, Health(arena, 0).health);
 

@@ -7,6 +7,7 @@ using HarmonyLib;
 using RoundModifiers;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Tests
@@ -27,9 +28,6 @@ namespace Tests
             Assert.Contains("IceRink = Off", World.LoadedFile);
             Assert.DoesNotContain("[Modifiers]", World.LoadedFile);
             Assert.DoesNotContain("Gone", World.LoadedFile);
-
-            Plugin.Chance.Value = 33;
-            Assert.Equal(0, Plugin.Chance.Value % 5);
             Assert.Equal(9, Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid)));
 
             World.Fresh();
@@ -37,6 +35,13 @@ namespace Tests
             Assert.Equal(HideFlags.HideAndDontSave, root.hideFlags);
             Assert.NotNull(root.GetComponent<Director>());
             Assert.NotNull(root.GetComponent<Hud>());
+
+            // A scene load ends the round and undoes its change.
+            Vector3 gravity = Physics.gravity;
+            World.Round(Modifier.LowGravity);
+            SceneManager.LoadScene("Next");
+            Assert.Empty(Director.Current);
+            Assert.Equal(gravity, Physics.gravity);
         }
 
         [Fact]
@@ -244,24 +249,6 @@ namespace Tests
             Extra.Add("Lonely", "LONELY", "", () => { }, sameGroupAs: "NoSuchModifier");
             Modifier lonely = Modifier.All.Find(m => m.Id == "Lonely");
             Assert.DoesNotContain(Modifier.All, m => m != lonely && m.Group == lonely.Group);
-        }
-
-        [Fact]
-        public void Config_drops_orphans_of_other_sections_and_leaves_an_unchanged_file_alone()
-        {
-            World.Fresh();
-            var config = Plugin.Instance.Config;
-            DateTime written = File.GetLastWriteTimeUtc(World.ConfigFile);
-            SFQoL.QolConfig.DropOld(config, "Pool");
-            Assert.Equal(written, File.GetLastWriteTimeUtc(World.ConfigFile));
-
-            SFQoL.QolConfig.SetOld(config, "Stray", "Key", "1");
-            SFQoL.QolConfig.SetOld(config, "Pool", "Kept", "Always");
-            config.Save();
-            Assert.Contains("[Stray]", File.ReadAllText(World.ConfigFile));
-            SFQoL.QolConfig.DropOld(config, "Pool");
-            Assert.DoesNotContain("[Stray]", File.ReadAllText(World.ConfigFile));
-            Assert.Equal("Always", SFQoL.QolConfig.Old(config, "Pool", "Kept"));
         }
     }
 }

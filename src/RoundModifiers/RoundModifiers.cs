@@ -8,7 +8,6 @@ using Random = UnityEngine.Random;
 
 namespace RoundModifiers;
 
-
 static class WindFx
 {
     const float StreakSpeed = 32, ParticlePush = 14;

@@ -49,7 +49,6 @@ namespace UnityEngine
             for (int i = 0; i < values.Length; i++) data[(start + i) % data.Length] = values[i];
             return true;
         }
-
     }
 
     public class AudioSource : Behaviour
@@ -68,7 +67,7 @@ namespace UnityEngine
         public bool ignoreListenerPause { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
-        // Playing from Play (with a clip) until Stop; clip lengths are not timed here.
+        // Playing from Play (with a clip) on; clip lengths are not timed here.
         public bool isPlaying => playing && clip != null;
 
         // A disabled source, or one on an inactive object, does not play, as in the engine.
@@ -76,8 +75,6 @@ namespace UnityEngine
         {
             if (isActiveAndEnabled) playing = true;
         }
-
-        public void Stop() => playing = false;
 
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {

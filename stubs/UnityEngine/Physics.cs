@@ -167,6 +167,5 @@ namespace UnityEngine
     {
         public Collision(Collider collider) { this.collider = collider; }
         public Collider collider { get; }
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
     }
 }

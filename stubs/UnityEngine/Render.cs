@@ -16,9 +16,6 @@ namespace UnityEngine
 
         private Shader() { }
 
-        // The queue a material on this shader draws in: transparent (3000) for sprite shaders, else opaque (2000).
-        internal int renderQueue => name.StartsWith("Sprites/") ? 3000 : 2000;
-
         // Every name is found; the same name gives the same shader.
         public static Shader Find(string name)
         {
@@ -30,8 +27,6 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
-        private readonly HashSet<string> keywords = new HashSet<string>();
-        private int queue = -1;
 
         public Material(Shader shader)
         {
@@ -45,28 +40,21 @@ namespace UnityEngine
         {
             name = source.name;
             shader = source.shader;
-            queue = source.queue;
+            renderQueue = source.renderQueue;
             mainTexture = source.mainTexture;
             foreach (KeyValuePair<string, Color> kv in source.colors) colors[kv.Key] = kv.Value;
-            keywords.UnionWith(source.keywords);
         }
 
         public Shader shader { get; set; }
         public Texture mainTexture { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-
-        // Until set, the shader's queue.
-        public int renderQueue
-        {
-            get => queue >= 0 ? queue : shader != null ? shader.renderQueue : 2000;
-            set => queue = value;
-        }
+        public int renderQueue { get; set; }
 
         public bool HasProperty(string name) => name == "_Color" || name == "_EmissionColor" || colors.ContainsKey(name);
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
 
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+        public void DisableKeyword(string keyword) { }
     }
 
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
@@ -91,7 +79,6 @@ namespace UnityEngine
             this.height = height;
             pixels = new Color[width * height];
         }
-
 
         // Outside the texture nothing is set.
         public void SetPixel(int x, int y, Color color)
@@ -127,42 +114,17 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps = true) { }
     }
 
+    // Nothing is drawn, so the geometry handed in is not kept.
     public sealed class Mesh : Object
     {
-        private Vector3[] verts = new Vector3[0];
-        private Color[] cols = new Color[0];
-        private int[] tris = new int[0];
+        public Vector3[] vertices { set { } }
+        public Color[] colors { set { } }
 
-        // The arrays are copied in and out, as the engine's are.
-        public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
-        public Color[] colors { get => (Color[])cols.Clone(); set => cols = (Color[])value.Clone(); }
-        public int[] triangles { get => (int[])tris.Clone(); set => tris = (int[])value.Clone(); }
-        public Bounds bounds { get; set; }
-
-        public void SetVertices(List<Vector3> inVertices) => verts = inVertices.ToArray();
-        public void SetColors(List<Color> inColors) => cols = inColors.ToArray();
-
-        // One submesh only.
-        public void SetTriangles(List<int> inTriangles, int submesh)
-        {
-            if (submesh != 0) throw new ArgumentOutOfRangeException(nameof(submesh), "Only submesh 0 is kept here.");
-            tris = inTriangles.ToArray();
-        }
-
-        // A hint for the engine's upload; nothing to do here.
+        public void SetVertices(List<Vector3> inVertices) { }
+        public void SetColors(List<Color> inColors) { }
+        public void SetTriangles(List<int> inTriangles, int submesh) { }
         public void MarkDynamic() { }
-
-        public void RecalculateBounds()
-        {
-            if (verts.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
-            Vector3 min = verts[0], max = verts[0];
-            foreach (Vector3 v in verts)
-            {
-                min = new Vector3(MathF.Min(min.x, v.x), MathF.Min(min.y, v.y), MathF.Min(min.z, v.z));
-                max = new Vector3(MathF.Max(max.x, v.x), MathF.Max(max.y, v.y), MathF.Max(max.z, v.z));
-            }
-            bounds = new Bounds((min + max) * 0.5f, max - min);
-        }
+        public void RecalculateBounds() { }
     }
 
     public class MeshFilter : Component
@@ -244,8 +206,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        // Settable here so a test can make a sliced sprite; in the engine it comes from the import settings.
-        public Vector4 border { get; set; }
+        public Vector4 border { get; }
     }
 
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
@@ -281,9 +242,6 @@ namespace UnityEngine
             public MinMaxCurve x, y, z;
         }
 
-        // Plays from the start, as with the engine's default playOnAwake.
-        private bool playing = true;
-
         public int emittedCount { get; private set; }
 
         public MainModule main => new MainModule(this);
@@ -294,9 +252,8 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
 
-        public void Play() => playing = true;
-        public void Stop() => playing = false;
-
+        public void Play() { }
+        public void Stop() { }
 
         public void Emit(EmitParams emitParams, int count)
         {
