@@ -283,6 +283,7 @@ namespace RoundModifiers
             pickups = new WeaponPickUp[0];
             if (quad != null)
             {
+                Object.Destroy(quad.GetComponent<Renderer>().sharedMaterial);
                 Object.Destroy(quad);
             }
             quad = null;

@@ -175,9 +175,10 @@ namespace RoundModifiers
             const float step = 0.25f; // sampling distance along z
             const float laps = 0.03f; // how far the ribbon sits past the collider's near x side
             List<Vector3> run = new List<Vector3>();
+            spots.Clear();
             foreach (Collider collider in statics)
             {
-                if (collider == null) break; // the stage was unloaded
+                if (collider == null) continue; // destroyed since the round began
                 if (verts.Count > 50000) break;
                 Bounds b = collider.bounds;
                 if (b.size.z > 400f || b.size.y > 400f || b.min.x > 0.5f || b.max.x < -0.5f) continue; // huge colliders and those off the play plane
@@ -197,6 +198,7 @@ namespace RoundModifiers
                 Strip(run, verts, colors, tris, dy, col);
             }
             if (verts.Count == 0) return;
+            if (frostMesh != null) UnityEngine.Object.Destroy(frostMesh);
             Mesh mesh = new Mesh();
             mesh.name = "IceFrost";
             frostMesh = mesh;
@@ -262,7 +264,7 @@ namespace RoundModifiers
                 float across = (top.z + top.w) * 0.5f;
                 float depth = heights[i];
                 topsLength += along;
-                Fx.Quad(root.transform, "Wash", new Vector3(top.x - 0.01f, top.y - depth * 0.5f, across), new Vector2(along, depth), new Color(0.45f, 0.78f, 1f, DragKeep));
+                made.Add(Fx.Quad(root.transform, "Wash", new Vector3(top.x - 0.01f, top.y - depth * 0.5f, across), new Vector2(along, depth), new Color(0.45f, 0.78f, 1f, DragKeep)).GetComponent<Renderer>().sharedMaterial);
             }
             Frost();
 
@@ -283,7 +285,9 @@ namespace RoundModifiers
             ParticleSystem.SizeOverLifetimeModule lifetime = sparkle.sizeOverLifetime;
             lifetime.enabled = true;
             lifetime.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(0.3f, 1f), new Keyframe(1f, 0f)));
-            start.GetComponent<ParticleSystemRenderer>().material = Fx.Mat(Color.white);
+            Material glint = Fx.Mat(Color.white);
+            made.Add(glint);
+            start.GetComponent<ParticleSystemRenderer>().material = glint;
             sparkle.Play();
 
             if (scrapeClip == null) scrapeClip = MakeScrape();

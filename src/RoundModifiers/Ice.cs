@@ -250,9 +250,10 @@ namespace RoundModifiers
             float[] dy = { 0.04f, -0.02f, -0.02f, -0.2f, -0.2f, -1f };
             Color[] dc = { hot, hot, cold, cold, soft, none };
             var run = new List<Vector3>();
+            spots.Clear();
             foreach (var c in statics)
             {
-                if (c == null) break;
+                if (c == null) continue;
                 // Caps the ribbon at about 50000 vertices.
                 if (verts.Count > 50000) break;
                 var b = c.bounds;
@@ -280,6 +281,7 @@ namespace RoundModifiers
                 Strip(run, verts, cols, tris, dy, dc);
             }
             if (verts.Count == 0) return;
+            if (frostMesh != null) Object.Destroy(frostMesh);
             frostMesh = new Mesh { name = "IceFrost" };
             frostMesh.SetVertices(verts);
             frostMesh.SetColors(cols);
@@ -345,8 +347,8 @@ namespace RoundModifiers
                 float w = t.w - t.z, mid = (t.z + t.w) * 0.5f, h = heights[the];
                 topsLength += w;
                 // An upright tinted quad on the side of each top.
-                Fx.Quad(root.transform, "Wash", new Vector3(t.x - 0.01f, t.y - h * 0.5f, mid),
-                    new Vector2(w, h), new Color(0.45f, 0.78f, 1f, DragKeep));
+                made.Add(Fx.Quad(root.transform, "Wash", new Vector3(t.x - 0.01f, t.y - h * 0.5f, mid),
+                    new Vector2(w, h), new Color(0.45f, 0.78f, 1f, DragKeep)).GetComponent<Renderer>().sharedMaterial);
             }
             Frost();
             var go = new GameObject("Sparkle");
@@ -369,7 +371,9 @@ namespace RoundModifiers
             sol.enabled = true;
             sol.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(
                 new Keyframe(0f, 0f), new Keyframe(0.3f, 1f), new Keyframe(1f, 0f)));
-            go.GetComponent<ParticleSystemRenderer>().material = Fx.Mat(Color.white);
+            var glint = Fx.Mat(Color.white);
+            made.Add(glint);
+            go.GetComponent<ParticleSystemRenderer>().material = glint;
             sparkle.Play();
             if (scrapeClip == null) scrapeClip = MakeScrape();
             scrape = Fx.Source(root);

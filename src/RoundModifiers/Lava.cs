@@ -207,6 +207,7 @@ namespace RoundModifiers
         static void Build()
         {
             root = new GameObject("RoundModifiersLava");
+            if (mesh != null) UnityEngine.Object.Destroy(mesh);
             mesh = new Mesh { name = "Lava" };
             mesh.MarkDynamic();
             verts = new Vector3[(Cols + 1) * 5];

@@ -75,18 +75,20 @@ namespace RoundModifiers
             var thunder = new List<AudioClip>();
             foreach (string file in System.IO.Directory.GetFiles(dir, "*.ogg"))
             {
-                WWW www = new WWW("file:///" + file.Replace('\\', '/'));
-                yield return www;
-                // A file that fails to read is skipped and the others still load.
-                if (!string.IsNullOrEmpty(www.error)) continue;
-                AudioClip clip = www.GetAudioClip(false, false, AudioType.OGGVORBIS);
-                while (clip.loadState == AudioDataLoadState.Loading) yield return null;
-                if (clip.loadState != AudioDataLoadState.Loaded) continue;
-                string name = System.IO.Path.GetFileNameWithoutExtension(file).ToLowerInvariant();
-                // Names are lower-cased first, so "Rain1.ogg" matches too. With several rain
-                // files, the last one read wins.
-                if (name.StartsWith("rain")) rainClip = clip;
-                else if (name.StartsWith("thunder")) thunder.Add(clip);
+                using (WWW www = new WWW("file:///" + file.Replace('\\', '/')))
+                {
+                    yield return www;
+                    // A file that fails to read is skipped and the others still load.
+                    if (!string.IsNullOrEmpty(www.error)) continue;
+                    AudioClip clip = www.GetAudioClip(false, false, AudioType.OGGVORBIS);
+                    while (clip.loadState == AudioDataLoadState.Loading) yield return null;
+                    if (clip.loadState != AudioDataLoadState.Loaded) continue;
+                    string name = System.IO.Path.GetFileNameWithoutExtension(file).ToLowerInvariant();
+                    // Names are lower-cased first, so "Rain1.ogg" matches too. With several rain
+                    // files, the last one read wins.
+                    if (name.StartsWith("rain")) rainClip = clip;
+                    else if (name.StartsWith("thunder")) thunder.Add(clip);
+                }
             }
             // Generated thunder is only replaced when at least one thunder file loaded, so the
             // list never ends up empty from this path.
@@ -116,7 +118,7 @@ namespace RoundModifiers
             on = false;
             // Warning markers live under root and would go with it, but they are destroyed here
             // too so none outlives the list.
-            for (int i = 0; i < strikes.Count; i++) if (strikes[i].Glow != null) Object.Destroy(strikes[i].Glow);
+            for (int i = 0; i < strikes.Count; i++) if (strikes[i].Glow != null) Unmark(strikes[i].Glow);
             strikes.Clear();
             props.Clear();
             if (root != null) Object.Destroy(root);
@@ -286,7 +288,7 @@ namespace RoundModifiers
                 // Walking backwards keeps the indices valid while removing.
                 if (real < s.When) continue;
                 Hit(s.At, cp, half);
-                if (s.Glow != null) Object.Destroy(s.Glow);
+                if (s.Glow != null) Unmark(s.Glow);
                 strikes.RemoveAt(i);
             }
 
@@ -385,6 +387,13 @@ namespace RoundModifiers
             // The strike keeps the position it was warned at. Fighters who move out of the radius
             // before it lands are missed.
             strikes.Add(new Strike { At = at, When = Time.unscaledTime + StrikeWarn, Glow = g });
+        }
+
+        // A marker goes with the materials its quads were given.
+        static void Unmark(GameObject glow)
+        {
+            foreach (Renderer mr in glow.GetComponentsInChildren<Renderer>()) Object.Destroy(mr.sharedMaterial);
+            Object.Destroy(glow);
         }
 
         static void Quad(GameObject parent, Vector3 pos, Vector3 scale)

@@ -83,7 +83,7 @@ namespace UnityEngine
     }
 
     // Only file:// addresses, read at once.
-    public class WWW
+    public class WWW : IDisposable
     {
         private readonly string path;
 
@@ -102,7 +102,7 @@ namespace UnityEngine
             catch (Exception e) { error = "Couldn't open file " + path + ": " + e.Message; }
         }
 
-        public byte[] bytes { get; }
+        public byte[] bytes { get; private set; }
         public string error { get; }
 
         // Ogg Vorbis is decoded at once; anything else, or data that does not decode, gives a clip that Failed.
@@ -127,5 +127,8 @@ namespace UnityEngine
             }
             return AudioClip.Make(name, new float[0], 0, 0, AudioDataLoadState.Failed);
         }
+
+        // Lets go of the file's data; the clip made from it keeps its own samples.
+        public void Dispose() => bytes = null;
     }
 }
