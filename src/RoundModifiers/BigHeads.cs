@@ -36,11 +36,11 @@ namespace RoundModifiers
         {
             // Network matches are left unchanged; only offline rounds scale heads.
             if (MatchmakingHandler.IsNetworkMatch) return;
-            foreach (Controller C in Players.List())
+            foreach (Controller c in Players.List())
             {
-                Transform h = Players.Head(C);
+                Transform h = Players.Head(c);
                 if (h == null) continue;
-                Saved s = new Saved { C = C, Head = h, Scale = h.localScale };
+                Saved s = new Saved { C = c, Head = h, Scale = h.localScale };
                 // The joints on the head, and those elsewhere on the character
                 // that point at the head's body.
                 Rigidbody body = h.GetComponent<Rigidbody>();
@@ -50,13 +50,13 @@ namespace RoundModifiers
                 // Without a Rigidbody on the head no joint can point at it, so the list stays
                 // empty.
                 if (body != null)
-                    foreach (Joint j in C.GetComponentsInChildren<Joint>(true))
+                    foreach (Joint j in c.GetComponentsInChildren<Joint>(true))
                         if (j.connectedBody == body) to.Add(j);
                 s.To = to.ToArray();
                 s.Connected = Array.ConvertAll(s.To, j => j.connectedAnchor);
                 h.localScale = s.Scale * Scale;
                 Reset(s);
-                foreach (HeadRenderer r in C.GetComponentsInChildren<HeadRenderer>(true))
+                foreach (HeadRenderer r in c.GetComponentsInChildren<HeadRenderer>(true))
                 {
                     s.Sprites.Add(r.transform);
                     s.SpriteScales.Add(r.transform.localScale);
@@ -64,7 +64,7 @@ namespace RoundModifiers
                 }
                 // A missing sprite is only logged; the head itself still grows.
                 if (s.Sprites.Count == 0)
-                    Plugin.Log.LogWarning("Big Heads: no head sprite on P" + (C.playerID + 1) + ".");
+                    Plugin.Log.LogWarning("Big Heads: no head sprite on P" + (c.playerID + 1) + ".");
                 saved.Add(s);
             }
         }
@@ -120,14 +120,14 @@ namespace RoundModifiers
             }
         }
 
-        private static void Posed(Controller C, Transform part, Transform other, Action set)
+        private static void Posed(Controller c, Transform part, Transform other, Action set)
         {
             if (part == null || other == null) return;
             Vector3 p = part.position;
             Quaternion r = part.rotation;
             // Without a standing pose the joint keeps its current, scaled anchors rather than
             // being set against a guess.
-            if (!PrefabPose.PlaceNextTo(C, part, other))
+            if (!PrefabPose.PlaceNextTo(c, part, other))
             {
                 Plugin.Log.LogWarning("Big Heads: no standing pose for " + part.name
                     + "; joint left as it was.");

@@ -404,9 +404,9 @@ namespace RoundModifiers
                 float gain = l * (1f - l) * 1.6f;
                 float blackish = 0.02f;
                 float r = Mathf.Clamp01(blackish + tr[i] * gain);
-                float b2 = Mathf.Clamp01(blackish + tg[i] * gain);
-                float b3 = Mathf.Clamp01(0.05f + tb[i] * gain);
-                px[i] = new Color32((byte)(r * 255f), (byte)(b2 * 255f), (byte)(b3 * 255f), (byte)(dark * 255f));
+                float g = Mathf.Clamp01(blackish + tg[i] * gain);
+                float b = Mathf.Clamp01(0.05f + tb[i] * gain);
+                px[i] = new Color32((byte)(r * 255f), (byte)(g * 255f), (byte)(b * 255f), (byte)(dark * 255f));
             }
             tex.SetPixels32(px);
             tex.Apply(false);

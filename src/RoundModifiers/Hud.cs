@@ -154,7 +154,7 @@ namespace RoundModifiers
 
             var a = Time.unscaledTime - shownAt;
             // pop goes from 0 to 1 over the first 0.32 s, then stays at 1.
-            var pop = BackOut(Mathf.Clamp01(a / DockScale));
+            var pop = BackOut(Mathf.Clamp01(a / 0.32f));
             var fly = Mathf.Clamp01((a - Hold) / Fly);
             // Smoothstep, so the docking flight eases in and out. It starts at 1.4 s and ends at
             // 1.95 s.

@@ -40,7 +40,8 @@ namespace RoundModifiers
         // One tint per source material, shared by every renderer that uses it.
         private static readonly Dictionary<Material, Material> tinted = new Dictionary<Material, Material>();
 
-        // Flat tops of static colliders with their heights, for the wash quads.
+        // Flat tops of static colliders with their heights, for the wash quads: x = near face,
+        // y = top height, z and w = depth span.
         private static readonly List<Vector4> tops = new List<Vector4>();
         private static readonly List<float> heights = new List<float>();
         // Enabled colliders with no rigidbody, along which the frost runs.
@@ -52,9 +53,6 @@ namespace RoundModifiers
         private static readonly Dictionary<SpriteRenderer, Color> spriteColors = new Dictionary<SpriteRenderer, Color>();
         // The frost ribbon mesh.
         private static Mesh frostMesh;
-        /// <summary>
-        /// x = near face, y = top height, z and w = depth span.
-        /// </summary>
         private static float topsLength;
         /// <summary>
         /// Index-parallel with bodies; Relist rebuilds both together.
@@ -339,12 +337,12 @@ namespace RoundModifiers
         {
             root = new GameObject("RoundModifiersIce");
             topsLength = 0f;
-            for (int the = 0; the < tops.Count; the++)
+            for (int i = 0; i < tops.Count; i++)
             {
-                var t = tops[the];
+                var t = tops[i];
                 // Quad spans from the top down by the height, which is capped at 8. Its alpha is
                 // DragKeep, so changing the drag also changes the wash.
-                float w = t.w - t.z, mid = (t.z + t.w) * 0.5f, h = heights[the];
+                float w = t.w - t.z, mid = (t.z + t.w) * 0.5f, h = heights[i];
                 topsLength += w;
                 // An upright tinted quad on the side of each top.
                 made.Add(Fx.Quad(root.transform, "Wash", new Vector3(t.x - 0.01f, t.y - h * 0.5f, mid),
@@ -403,10 +401,10 @@ namespace RoundModifiers
             // Only the z speed is compensated; other axes keep full drag.
             if (!on || !GameManager.inFight) return;
             float dt = Time.fixedDeltaTime;
-            for (int the = 0; the < bodies.Count; the++)
+            for (int i = 0; i < bodies.Count; i++)
             {
-                var list = bodies[the];
-                if (players[the] == null) continue;
+                var list = bodies[i];
+                if (players[i] == null) continue;
                 foreach (var r in list)
                 {
                     if (r == null || r.isKinematic) continue;
@@ -452,9 +450,9 @@ namespace RoundModifiers
             }
 
             float speed = 0f;
-            for (int the = 0; the < players.Count; the++)
+            for (int i = 0; i < players.Count; i++)
             {
-                var ctrl = players[the];
+                var ctrl = players[i];
                 if (!Players.IsAlive(ctrl)) continue;
                 var info = ctrl.GetComponent<CharacterInformation>();
                 // A player counts as on the ice for 0.15 after leaving the ground.
@@ -462,7 +460,7 @@ namespace RoundModifiers
                 // Spray from the lowest rig, at the main rig's sliding speed when there is one.
                 Rigidbody low = null;
                 float run = 0f;
-                foreach (var r in bodies[the])
+                foreach (var r in bodies[i])
                 {
                     if (r == null) continue;
                     if (low == null || r.position.y < low.position.y) low = r;
@@ -513,7 +511,7 @@ namespace RoundModifiers
             float warm = 0f, edge = 0f, air = 0f;
             for (; i < audio.Length; i++)
             {
-                float t = i / 22050f;
+                float t = (float)i / Fx.Rate;
                 float raw = (float)rng.NextDouble() * 2 - 1;
                 // warm follows the noise slowly; subtracting it keeps the hiss, and edge then
                 // softens that hiss.

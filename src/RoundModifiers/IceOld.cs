@@ -189,7 +189,7 @@ namespace RoundModifiers
                     RaycastHit hit;
                     bool caught = collider.Raycast(new Ray(new Vector3(0f, b.max.y + 0.5f, z), Vector3.down), out hit, b.size.y + 1f)
                         && hit.normal.y > 0.55f;
-                    if (caught && run.Count > 0 && Mathf.Abs(hit.point.y - run[run.Count - 1].y) > ForceKeep) // split the ribbon at a step in height
+                    if (caught && run.Count > 0 && Mathf.Abs(hit.point.y - run[run.Count - 1].y) > 0.4f) // split the ribbon at a step in height
                     { Strip(run, verts, colors, tris, dy, col); run.Clear(); }
                     if (caught) run.Add(new Vector3(owedX, hit.point.y, z));
                     else if (run.Count > 0)

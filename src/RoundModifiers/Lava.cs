@@ -96,9 +96,8 @@ namespace RoundModifiers
             // pulse stays at 1.
             var pulse = warning ? 0.5f + 0.5f * Mathf.Sin(elapsed * 9) : 1f;
             var glowH = warning ? 1.2f + 2.2f * pulse : 1.7f;
-            // StartSpeed and MaxSpeed are reused here as plain numbers: a warning alpha from 0.25
-            // to 0.6 and a flicker rate.
-            var glowA = warning ? 0.25f + StartSpeed * pulse : 0.32f + 0.07f * Mathf.Sin(Time.time * MaxSpeed);
+            // A warning alpha from 0.25 to 0.6, then a flicker.
+            var glowA = warning ? 0.25f + 0.35f * pulse : 0.32f + 0.07f * Mathf.Sin(Time.time * 2.4f);
             // During the warning the surface is drawn 0.25 under the bottom of the view rather
             // than at level, which is still hidden lower.
             var surf = warning ? bottom - 0.25f : level;
@@ -127,14 +126,13 @@ namespace RoundModifiers
                 // 2.8 radians so they fan across both sides.
                 for (int i = UnityEngine.Random.Range(5, 8), k = 0; k < i; k++)
                 {
-                    var angle = Mathf.Lerp(StartSpeed, 2.8f, (k + UnityEngine.Random.value * 0.5f) / i);
-                    // Warn is reused as the top launch speed, 3.2.
-                    var u = UnityEngine.Random.Range(1.8f, Warn);
+                    var angle = Mathf.Lerp(0.35f, 2.8f, (k + UnityEngine.Random.value * 0.5f) / i);
+                    var u = UnityEngine.Random.Range(1.8f, 3.2f);
                     embers.Emit(new ParticleSystem.EmitParams
                     {
                         position = new Vector3(X - 0.12f, baseY + 0.05f, bz),
                         velocity = new Vector3(0, Mathf.Sin(angle) * u, Mathf.Cos(angle) * u),
-                        startColor = Color.Lerp(new Color(1, 0.85f, StartSpeed), new Color(1, 0.55f, 0.1f), UnityEngine.Random.value),
+                        startColor = Color.Lerp(new Color(1, 0.85f, 0.35f), new Color(1, 0.55f, 0.1f), UnityEngine.Random.value),
                         startSize = UnityEngine.Random.Range(0.14f, 0.24f),
                         startLifetime = UnityEngine.Random.Range(0.3f, 0.5f),
                         applyShapeToPosition = false
@@ -145,7 +143,7 @@ namespace RoundModifiers
             if (bubbleSrc != null)
             {
                 // Quiet in the warning, louder the higher the surface has come.
-                var target = warning ? 0.25f * Mathf.Clamp01(elapsed / Warn) : StartSpeed + 0.15f * Mathf.Clamp01((level - bottom) / (2 * half));
+                var target = warning ? 0.25f * Mathf.Clamp01(elapsed / Warn) : 0.35f + 0.15f * Mathf.Clamp01((level - bottom) / (2 * half));
                 bubbleSrc.volume = PauseManager.isPaused ? target * 0.3f : target;
             }
 
@@ -287,13 +285,13 @@ namespace RoundModifiers
                 if (blip <= 0 && rng.NextDouble() < 0.0009)
                 {
                     // A blip lasts 40 to 90 ms, so 882 to 1984 samples at 22050 Hz.
-                    blip = (int)(22050 * (0.04 + rng.NextDouble() * 0.05));
+                    blip = (int)(Fx.Rate * (0.04 + rng.NextDouble() * 0.05));
                     hz = 90 + (float)rng.NextDouble() * 160;
                 }
                 var tone = 0f;
                 if (blip > 0)
                 {
-                    hz *= 1.00012f; at += 2 * Mathf.PI * hz / 22050;
+                    hz *= 1.00012f; at += 2 * Mathf.PI * hz / Fx.Rate;
                     // The tone fades over its last 300 samples, so it ends without a click.
                     tone = Mathf.Sin(at) * Mathf.Min(1, blip / 300f) * 0.5f;
                     blip--;
@@ -310,7 +308,7 @@ namespace RoundModifiers
             float si = 0;
             for (int i = 0; i < n; i++)
             {
-                var t = i / 22050f;
+                var t = (float)i / Fx.Rate;
                 var white = (float)rng.NextDouble() * 2 - 1;
                 si += (white - si) * 0.2f;
                 // White noise minus its smoothed copy keeps only the highs; the tone rises over

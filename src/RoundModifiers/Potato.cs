@@ -10,8 +10,7 @@ namespace RoundModifiers
     internal static class Potato
     {
         /// <summary>
-        /// Distances are measured with x dropped, in the side-on plane. 0.85 is also reused below
-        /// as a colour channel and an alpha.
+        /// Distances are measured with x dropped, in the side-on plane.
         /// </summary>
         private const float Touch = 0.85f;
         private const float PassCooldown = 0.7f;
@@ -256,7 +255,7 @@ namespace RoundModifiers
                     // Square-root easing makes the blast swell fast at first, reaching 2.4 times
                     // the blast radius at the end.
                     blast.transform.localScale = UnityEngine.Vector3.one * Mathf.Lerp(1f, BlastRadius * 2.4f, Mathf.Sqrt(initial));
-                    Fx.SetColor(blast, new Color(1f, Mathf.Lerp(0.9f, 0.4f, initial), 0.15f, Touch * (1f - initial)));
+                    Fx.SetColor(blast, new Color(1f, Mathf.Lerp(0.9f, 0.4f, initial), 0.15f, 0.85f * (1f - initial)));
                 }
             }
         }
@@ -311,7 +310,7 @@ namespace RoundModifiers
                 fuseCap.transform.localPosition = new Vector3(-0.3f, 0.62f, -0.1f);
                 fuseCap.transform.localScale = new Vector3(0.14f, 0.45f, 1f);
                 fuseCap.transform.localRotation = Quaternion.Euler(0f, 90f, 20f);
-                spark = Fx.Quad(bomb.transform, "Spark", Vector3.zero, new Vector2(0.25f, 0.25f), new Color(1f, Touch, 0.3f));
+                spark = Fx.Quad(bomb.transform, "Spark", Vector3.zero, new Vector2(0.25f, 0.25f), new Color(1f, 0.85f, 0.3f));
                 spark.transform.localPosition = new Vector3(-0.4f, 0.88f, -0.2f);
                 spark.transform.localRotation = Quaternion.Euler(0f, 90f, 45f);
 

@@ -279,15 +279,15 @@ namespace RoundModifiers
             {
                 // Three seconds of samples at 22050 Hz, plus half a second the loop helper uses to
                 // blend the seam.
-                const int span = 22050 * 3;
-                const int offset = 22050 / 2;
+                const int span = Fx.Rate * 3;
+                const int offset = Fx.Rate / 2;
                 var d = new float[span + offset];
                 // A fixed seed makes the rumble sound the same on every build.
                 var rnd = new System.Random(77);
                 float v = 0f, slow = 0f;
                 for (int i = 0; i < d.Length; i++)
                 {
-                    float ti = i / 22050f;
+                    float ti = (float)i / Fx.Rate;
                     float w = (float)rnd.NextDouble() * 2f - 1f;
                     // Two low-pass stages turn white noise into a slow rumble, with a 38 Hz hum
                     // added on top.

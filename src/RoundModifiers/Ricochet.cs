@@ -73,15 +73,15 @@ namespace RoundModifiers
             lastPing = Time.unscaledTime;
             if (ping == null)
             {
-                var count = (int)(22050 * 0.14f);
+                var count = (int)(Fx.Rate * 0.14f);
                 var d = new float[count];
                 float p = 0f;
                 for (int i = 0; i < count; i++)
                 {
-                    float t = i / 22050f;
+                    float t = (float)i / Fx.Rate;
                     // Phase accumulation for a sweep from 3400 Hz falling 9000 Hz per second,
                     // about 2140 Hz at the 0.14 s end, decaying fast.
-                    p += 2f * Mathf.PI * (3400f - 9000f * t) / 22050f;
+                    p += 2f * Mathf.PI * (3400f - 9000f * t) / Fx.Rate;
                     d[i] = Mathf.Sin(p) * 0.35f * Mathf.Exp(-t * 28f);
                 }
                 ping = Fx.Clip("RicochetPing", d);

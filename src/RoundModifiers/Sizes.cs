@@ -51,7 +51,7 @@ namespace RoundModifiers
         {
             float s = SizeOf(h);
             // Giants take half damage and tiny players take 1.5x damage.
-            return s > 1.01f ? 1f / 2f : s < 0.99f ? Giant : 1f;
+            return s > 1.01f ? 0.5f : s < 0.99f ? 1.5f : 1f;
         }
 
         public static void Start()
@@ -59,22 +59,22 @@ namespace RoundModifiers
             RevertNow();
             if (MatchmakingHandler.IsNetworkMatch) return;
 
-            List<Controller> alive = Players.List();
-            for (int i = 0; i < alive.Count; i++)
+            List<Controller> players = Players.List();
+            for (int i = 0; i < players.Count; i++)
             {
                 // Fisher-Yates shuffle; afterwards the first player is always giant, the second
                 // always tiny, and the rest random.
-                int j = Random.Range(i, alive.Count);
-                Controller tmp = alive[i]; alive[i] = alive[j]; alive[j] = tmp;
+                int j = Random.Range(i, players.Count);
+                Controller tmp = players[i]; players[i] = players[j]; players[j] = tmp;
             }
-            for (int i = 0; i < alive.Count; i++)
+            for (int i = 0; i < players.Count; i++)
             {
                 bool g = i == 0 || (i != 1 && Random.value < 0.5f);
-                var s = new State { C = alive[i] };
-                states[alive[i]] = s;
+                var s = new State { C = players[i] };
+                states[players[i]] = s;
                 try { Resize(s, g ? Giant : Tiny); }
                 catch (Exception e) { Plugin.Log.LogWarning("Giants & Tiny: " + e); }
-                s.Move = alive[i].GetComponent<Movement>();
+                s.Move = players[i].GetComponent<Movement>();
                 // Force is stored so that RevertNow can divide it back out exactly.
                 s.Force = g ? 0.85f : 1.3f;
                 if (s.Move != null)

@@ -142,8 +142,8 @@ namespace RoundModifiers
             // flips the whole steady wind when the wind turns.
             Vector2 steady = new Vector2(Mathf.Sin(a) * 0.45f, Mathf.Cos(a)) * strength * sign;
             // A vortex, walking up and down and across the stage.
-            Vector2 c1 = new Vector2(-2f + 5f * Mathf.Sin(t * 0.23f + seed), 13f * Mathf.Sin(t * 0.17f + seed * 0.5f));
-            Vector2 r = new Vector2(y, z) - c1;
+            Vector2 centre = new Vector2(-2f + 5f * Mathf.Sin(t * 0.23f + seed), 13f * Mathf.Sin(t * 0.17f + seed * 0.5f));
+            Vector2 r = new Vector2(y, z) - centre;
             float d = r.magnitude;
             // The swirl weakens with distance: at d = 9 it is half its strength at the centre, at
             // d = 27 a quarter. Its base strength swings between 4 and 40.
@@ -277,12 +277,12 @@ namespace RoundModifiers
                 if (s.Glow != null)
                 {
                     // The warning marker pulses faster as the bolt comes.
-                    float twn = 1f - (s.When - real) / StrikeWarn;
-                    float pulse = 0.5f + 0.5f * Mathf.Abs(Mathf.Sin(real * (8f + 14f * twn)));
+                    float warned = 1f - (s.When - real) / StrikeWarn;
+                    float pulse = 0.5f + 0.5f * Mathf.Abs(Mathf.Sin(real * (8f + 14f * warned)));
                     Renderer[] rs = s.Glow.GetComponentsInChildren<Renderer>();
                     // The first child is the wide soft shaft, drawn fainter at 0.3; the others at
                     // 0.9. Material access makes one material per renderer.
-                    for (int r = 0; r < rs.Length; r++) rs[r].material.color = new Color(0.8f, 0.92f, 1f, pulse * (0.45f + 0.55f * twn) * (r == 0 ? 0.3f : 0.9f));
+                    for (int r = 0; r < rs.Length; r++) rs[r].material.color = new Color(0.8f, 0.92f, 1f, pulse * (0.45f + 0.55f * warned) * (r == 0 ? 0.3f : 0.9f));
                 }
                 // Strikes not yet due are kept; due ones land, lose their marker and are removed.
                 // Walking backwards keeps the indices valid while removing.
@@ -485,23 +485,23 @@ namespace RoundModifiers
 
                 rain = MakeRain(root.transform);
 
-                GameObject b = new GameObject("Bolt"); b.transform.SetParent(root.transform, false);
-                bolt = b.AddComponent<LineRenderer>();
+                GameObject boltGo = new GameObject("Bolt"); boltGo.transform.SetParent(root.transform, false);
+                bolt = boltGo.AddComponent<LineRenderer>();
                 bolt.useWorldSpace = true;
                 bolt.material = new Material(Shader.Find("Sprites/Default"));
                 bolt.startColor = Color.white; bolt.endColor = new Color(0.8f, 0.9f, 1f);
                 bolt.startWidth = 0.45f; bolt.endWidth = 0.15f;
                 bolt.enabled = false;
 
-                GameObject b3 = new GameObject("BoltGlow"); b3.transform.SetParent(root.transform, false);
-                boltGlow = b3.AddComponent<LineRenderer>();
+                GameObject glowGo = new GameObject("BoltGlow"); glowGo.transform.SetParent(root.transform, false);
+                boltGlow = glowGo.AddComponent<LineRenderer>();
                 boltGlow.useWorldSpace = true;
                 boltGlow.material = new Material(Shader.Find("Sprites/Default"));
                 boltGlow.startWidth = 1.3f; boltGlow.endWidth = 0.6f;
                 boltGlow.enabled = false;
 
-                GameObject b2 = new GameObject("Splashes"); b2.transform.SetParent(root.transform, false);
-                splash = b2.AddComponent<ParticleSystem>();
+                GameObject splashGo = new GameObject("Splashes"); splashGo.transform.SetParent(root.transform, false);
+                splash = splashGo.AddComponent<ParticleSystem>();
                 splash.Stop();
                 ParticleSystem.MainModule sm = splash.main;
                 sm.startSpeed = 0f;
@@ -513,7 +513,7 @@ namespace RoundModifiers
                 ParticleSystem.SizeOverLifetimeModule sz = splash.sizeOverLifetime;
                 sz.enabled = true;
                 sz.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 0.2f)));
-                b2.GetComponent<ParticleSystemRenderer>().material = new Material(Shader.Find("Sprites/Default"));
+                splashGo.GetComponent<ParticleSystemRenderer>().material = new Material(Shader.Find("Sprites/Default"));
                 splash.Play();
 
                 AudioSource template = SfxTemplate();

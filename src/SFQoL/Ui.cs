@@ -157,7 +157,7 @@ namespace SFQoL
         public static RectTransform Rect(Transform parent, string name)
         {
             GameObject go = new GameObject(name, typeof(RectTransform));
-            go.layer = ((Component)parent).gameObject.layer;
+            go.layer = parent.gameObject.layer;
             go.transform.SetParent(parent, false);
             RectTransform rt = (RectTransform)go.transform;
             // Centred anchors, so anchoredPosition is an offset from the parent's centre.
