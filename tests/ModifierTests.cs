@@ -1,4 +1,4 @@
-// Jobs 6 to 30: each modifier in a round, and what it leaves behind when the fight ends.
+// Each modifier in a round, and what it leaves behind when the fight ends.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Jobs 1 to 5: loading, rolling, rounds mode, the banner and Extra.Add, then the rules they rest on.
+// Loading, rolling, rounds mode, the banner and Extra.Add, then the rules they rest on.
 using System;
 using System.IO;
 using System.Linq;

@@ -66,9 +66,9 @@ namespace RoundModifiers
                     continue;
                 // Sources that keep playing through a pause belong to menus and UI, not the round.
                 if (source.ignoreListenerPause) continue;
-                float applied_pitch;
+                float appliedPitch;
                 // Already shifted and untouched since: nothing to do. Otherwise take its pitch as the base and shift from there.
-                if (!applied.TryGetValue(source, out applied_pitch) || Mathf.Abs(source.pitch - applied_pitch) >= 0.0001f)
+                if (!applied.TryGetValue(source, out appliedPitch) || Mathf.Abs(source.pitch - appliedPitch) >= 0.0001f)
                 {
                     basePitch[source] = source.pitch;
                     source.pitch *= factor;

@@ -203,7 +203,7 @@ namespace RoundModifiers
                     width = Mathf.Max(width, b.bounds.size.z);
                     cols.Add(b);
                 }
-            Fx.View(out var pos, out var height, out var half);
+            Fx.View(out var pos, out var halfHeight, out var halfWidth);
             var pick = new List<BoxCollider>();
             foreach (var b in cols)
             {
@@ -212,10 +212,10 @@ namespace RoundModifiers
                 // most half the view wide, at most 5 tall, and within the view.
                 if (bb.size.z < 1.2f) continue;
                 if (bb.size.z >= width * 0.95f) continue;
-                if (bb.size.z > half) continue;
+                if (bb.size.z > halfWidth) continue;
                 if (bb.size.y > 5f) continue;
-                if (Mathf.Abs(bb.center.z - pos.z) > half) continue;
-                if (Mathf.Abs(bb.center.y - pos.y) > height) continue;
+                if (Mathf.Abs(bb.center.z - pos.z) > halfWidth) continue;
+                if (Mathf.Abs(bb.center.y - pos.y) > halfHeight) continue;
                 var go = b.gameObject;
                 if (go == map.gameObject) continue;
                 if (go.GetComponent<Renderer>() == null) continue;
